@@ -231,3 +231,6 @@ internal sealed class GamePictures
 
 // whether a number picture can be drawn over, and its text color
 internal sealed record Reading(bool Usable, Rgb? Color);
+
+// how the game's number pictures store a kit's colors: as given, gamma encoded or gamma decoded
+internal enum Stored { AsGiven, GammaEncoded, GammaDecoded }

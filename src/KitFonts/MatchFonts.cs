@@ -370,7 +370,7 @@ internal static partial class MatchFonts
         var picture = Composer.Compose(size, written, name, printed, number, printedColor, outline, GamePictures.Premultiplied, _options.Layout);
 
         // with only one of the two drawn, the other half is kept as the game drew it
-        var mixed = printed is not null && written is not null ? null : written is null;
+        var mixed = printed is not null && written is not null ? (bool?)null : written is null;
         var texture = AsTexture(game, picture, "Kit Fonts - " + number + " - " + name, keepName: mixed);
         if (texture == null)
         {
