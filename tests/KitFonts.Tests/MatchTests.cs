@@ -34,7 +34,10 @@ public class MatchTests
         var factory = Host.Match();
         var setup = Host.Player(0, "SMITH", 10);
         setup.kitSetup.isLicensed = way.StartsWith("licensed");
-        factory.m_kitTextureArray = way.EndsWith("character") ? null : factory.m_kitTextureArray;
+        if (way.EndsWith("character"))
+        {
+            factory.m_kitTextureArray = null;
+        }
 
         if (way == "batch")
         {
@@ -58,6 +61,11 @@ public class MatchTests
         Assert.StartsWith("the game's", Host.Kit(factory, Host.Player(0, "SMITH&CO", 10), 1).name);
         Assert.StartsWith("the game's", Host.Kit(factory, Host.Player(1, "SMITH", 10), 2).name);
         Assert.Contains("has no &: \"SMITH&CO\" stays in the game's font", Host.Log);
+        // nor is a picture of a format it doesn't know drawn on
+        var unknown = new Texture2D(512, 512, TextureFormat.RGB24, false, false);
+        KitMaterials.ApplyGenericKitToTextureArray(factory.m_kitTextureArray!, 1, unknown);
+        Assert.Same(unknown, KitMaterials.NumberPictures[1]);
+        Assert.Contains("the game's number picture is 512x512 RGB24, which this plugin doesn't know: fonts are left alone", Host.Log);
 
         // a name drawn in the sheet's font keeps the game's number
         var game = (Texture2D)Host.Kit(Host.Match(), Host.Player(0, "SMITH", 10), 3);

@@ -60,8 +60,8 @@ public class PluginTests
     [Fact]
     public void RefusesAnUpdateUrlThatIsNoServer()
     {
-        var log = Host.Load(Host.Folder(), "AutoUpdate = true\nUpdateUrl = http://updates.invalid/kitfonts");
-        Assert.Contains("update: UpdateUrl http://updates.invalid/kitfonts/ has to be https (or http on 127.0.0.1 / localhost); not checking for updates", log);
+        var log = Host.Load(Host.Folder(), "AutoUpdate = true\nUpdateUrl = ftp://127.0.0.1/kitfonts");
+        Assert.Contains("update: UpdateUrl ftp://127.0.0.1/kitfonts/ has to be https (or http on 127.0.0.1 / localhost); not checking for updates", log);
     }
 
     [Fact]
