@@ -24,7 +24,7 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        internal Color32[] Pixels = [];
+        internal Color32[] Pixels;
 
         internal Texture(int width, int height, GraphicsFormat format, int mipmaps)
         {
