@@ -10,7 +10,8 @@ namespace KitFonts;
 /// </summary>
 internal static class FontLibrary
 {
-    // What was read and its files' stamps; the sheet is null when a file wouldn't read, which is
+    // What was read and its files' stamps, keyed by the picture and its kind (numbers and letters
+    // default to other settings); the sheet is null when a file wouldn't read, which is
     // cached too, so a broken file isn't decoded again until it changes.
     private sealed record Read(
         (DateTime Written, long Length) Picture,
@@ -23,10 +24,11 @@ internal static class FontLibrary
     {
         (DateTime, long) stampPicture = Stamp(picture);
         (DateTime, long) stampSettings = Stamp(FontSheet.SettingsFile(picture));
+        string key = (numbers ? "numbers|" : "letters|") + picture;
         // A missing picture (length -1) is never served from cache, so each call tries it again. A
         // missing settings file stamps the same every time and counts as unchanged until it
         // appears.
-        if (Sheets.TryGetValue(picture, out Read read) && stampPicture.Item2 >= 0
+        if (Sheets.TryGetValue(key, out Read read) && stampPicture.Item2 >= 0
             && read.Picture == stampPicture && read.Settings == stampSettings)
         {
             return read.Sheet;
@@ -34,8 +36,8 @@ internal static class FontLibrary
         // The task is cached rather than the sheet, so callers asking while it loads share one
         // read.
         Task<FontSheet> sheet = Task.Run(() => Load(picture, numbers));
-        // Replaces any stale entry for this path; the old task is dropped.
-        Sheets[picture] = new Read(stampPicture, stampSettings, sheet);
+        // Replaces any stale entry for this path and kind; the old task is dropped.
+        Sheets[key] = new Read(stampPicture, stampSettings, sheet);
         return sheet;
     }
 

@@ -40,6 +40,7 @@ internal sealed class SheetSettings
         {
             throw new InvalidDataException("the settings have to be a JSON object");
         }
+        int? optional = null;
         foreach (JsonProperty property in document.RootElement.EnumerateObject())
         {
             JsonElement value = property.Value;
@@ -50,8 +51,11 @@ internal sealed class SheetSettings
                 case "characters":
                     settings.Characters = Rows(value);
                     // Custom rows drop the default Optional of 2, so it never applies to rows the
-                    // file names.
+                    // file names; an "optional" key still sets it, before or after this one.
                     settings.Optional = 0;
+                    break;
+                case "optional":
+                    optional = (int)Number(property);
                     break;
                 // Values outside their ranges are clamped to them.
                 case "size":
@@ -72,6 +76,7 @@ internal sealed class SheetSettings
                     break;
             }
         }
+        settings.Optional = optional ?? settings.Optional;
         return settings;
     }
 

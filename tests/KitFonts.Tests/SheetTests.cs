@@ -18,6 +18,8 @@ public class SheetTests
         File.WriteAllText(FontSheet.SettingsFile(picture), """{ "characters": "9876543210", "size": 1.5 }""");
         var set = await FontLibrary.Get(picture, numbers: true);
         Assert.Equal(1.5f, set.Settings.Size);
+        // the same picture mapped for letters too gets the letters' defaults
+        Assert.Equal(0.15f, (await FontLibrary.Get(picture, numbers: false)).Settings.Spacing);
 
         File.WriteAllText(FontSheet.SettingsFile(picture), "{ \"size\": ");
         Assert.Null(await FontLibrary.Get(picture, numbers: true));
@@ -34,6 +36,7 @@ public class SheetTests
         Assert.Equal(["AB", "CD"], settings.Characters);
         Assert.Equal(0, settings.Optional);
         Assert.Equal(2, SheetSettings.Read("{}", numbers: false).Optional);
+        Assert.Equal(1, SheetSettings.Read("""{ "optional": 1, "characters": "AB" }""", numbers: false).Optional);
 
         Assert.Throws<InvalidDataException>(() => SheetSettings.Read("""{ "size": "big" }""", true));
         Assert.Throws<InvalidDataException>(() => SheetSettings.Read("""{ "space": 1e40 }""", true));
