@@ -6,7 +6,7 @@ namespace FM27Plugins;
 /// <summary>Reading the game's config.xml files: where the graphics live, and what a &lt;record&gt; says.</summary>
 internal static class GraphicsConfig
 {
-    /// <summary>Every recognition is &lt;record .../&gt; with attributes in any order — by content rather than position.</summary>
+    /// <summary>Every record is &lt;record .../&gt; with attributes in any order — by content rather than position.</summary>
     internal static readonly Regex Record = new(@"<record\b[^<>]*?/>", RegexOptions.IgnoreCase);
     /// <summary>
     /// The backreference makes the value end at the same kind of quote it opened with, so
@@ -34,7 +34,7 @@ internal static class GraphicsConfig
         }
     }
 
-    /// <summary>Where the recognition sends the asset, if it says so with from="…".</summary>
+    /// <summary>Where the record sends the asset, if it says so with from="…".</summary>
     public static string? SourceOf(Match record)
     {
         var from = From.Match(record.Value);

@@ -220,10 +220,10 @@ internal static class FontIndex
         }
         string folder = Path.GetDirectoryName(config);
         // Comments are stripped first, so a commented-out record maps nothing.
-        foreach (Match magic in GraphicsConfig.Record.Matches(Comment.Replace(text, "")))
+        foreach (Match record in GraphicsConfig.Record.Matches(Comment.Replace(text, "")))
         {
-            string raw = GraphicsConfig.SlotOf(magic);
-            string from = GraphicsConfig.SourceOf(magic);
+            string raw = GraphicsConfig.SlotOf(record);
+            string from = GraphicsConfig.SourceOf(record);
             // Records for other graphics are skipped without a warning.
             if (raw is null || from is null || !raw.Contains("kit_fonts", StringComparison.OrdinalIgnoreCase))
             {

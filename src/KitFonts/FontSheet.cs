@@ -196,10 +196,10 @@ internal sealed class FontSheet
     {
         var elements = new List<string>();
         // Composing first lets "E" + combining acute match a sheet key written as "É".
-        var enumerate = StringInfo.GetTextElementEnumerator(text.Normalize(NormalizationForm.FormC));
-        while (enumerate.MoveNext())
+        var enumerator = StringInfo.GetTextElementEnumerator(text.Normalize(NormalizationForm.FormC));
+        while (enumerator.MoveNext())
         {
-            elements.Add(enumerate.GetTextElement());
+            elements.Add(enumerator.GetTextElement());
         }
         return elements;
     }
@@ -237,12 +237,12 @@ internal sealed class FontSheet
         // Going one past the width closes a cell that touches the right edge.
         for (int x = 0; x <= picture.Width; x++)
         {
-            bool yes = x < picture.Width && inked[x];
-            if (yes && start < 0)
+            bool ink = x < picture.Width && inked[x];
+            if (ink && start < 0)
             {
                 start = x;
             }
-            else if (!yes && start >= 0)
+            else if (!ink && start >= 0)
             {
                 cells.Add((start, x));
                 start = -1;

@@ -47,17 +47,17 @@ internal sealed class GamePictures
 
         // Judgements carry over between calls; a picture that can't tell keeps the last one.
         Upright = WayUp(lines) ?? Upright;
-        Rgb? via = null;
+        Rgb? color = null;
         if (opaque > 0)
         {
             var text = new Rgb(Byte(red / opaque), Byte(green / opaque), Byte(blue / opaque));
-            via = text;
+            color = text;
             Premultiplied = Multiplied(samples, text) ?? Premultiplied;
             Learn(kitColor, text);
         }
         Log("game picture", $"the game's number pictures: {description}, {(Upright ? "the right way up" : "stored upside down")}, " +
             $"colors {(Premultiplied ? "multiplied by" : "apart from")} the alpha; this one's text{(shown == null ? "" : $" ({shown})")} is at {Box(samples)}");
-        return new Reading(true, via);
+        return new Reading(true, color);
     }
 
     // whether a number picture is stored the right way up, from its inked lines: the tallest line is the number, and the name
@@ -139,12 +139,12 @@ internal sealed class GamePictures
         string Part(float from, float to)
         {
             int left = Grid, right = -1, top = Grid, bottom = -1;
-            for (int color = 0; color < Grid; color++)
+            for (int row = 0; row < Grid; row++)
             {
                 // Upright pictures keep their bottom line at index 0, so rows are flipped into
                 // picture order.
-                int pixel = Upright ? Grid - 1 - color : color;
-                float at = (pixel + 0.5f) * 512 / Grid;
+                int y = Upright ? Grid - 1 - row : row;
+                float at = (y + 0.5f) * 512 / Grid;
                 // Each row is placed by its centre: row 31 sits at 126 (name) and row 32 at 130
                 // (number).
                 if (at < from || at >= to)
@@ -153,12 +153,12 @@ internal sealed class GamePictures
                 }
                 for (int x = 0; x < Grid; x++)
                 {
-                    if (samples[(color * Grid + x) * 4 + 3] >= 0.5f)
+                    if (samples[(row * Grid + x) * 4 + 3] >= 0.5f)
                     {
                         left = Math.Min(left, x);
                         right = Math.Max(right, x);
-                        top = Math.Min(top, pixel);
-                        bottom = Math.Max(bottom, pixel);
+                        top = Math.Min(top, y);
+                        bottom = Math.Max(bottom, y);
                     }
                 }
             }

@@ -583,23 +583,23 @@ internal static partial class MatchFonts
     {
         var texture = game.TryCast<Texture2D>();
         // GetPixel throws on a texture that isn't readable, so those always go through Copy
-        var bytes = texture != null && texture.isReadable ? OnGrid(texture) : null;
+        var samples = texture != null && texture.isReadable ? OnGrid(texture) : null;
         // a readable picture whose CPU pixels show no ink is still drawn through a render texture,
         // which shows what the GPU holds
-        if (bytes != null && HasInk(bytes))
+        if (samples != null && HasInk(samples))
         {
-            return bytes;
+            return samples;
         }
         var drawn = Copy(game);
         try
         {
-            bytes = OnGrid(drawn);
+            samples = OnGrid(drawn);
         }
         finally
         {
             UnityEngine.Object.Destroy(drawn);
         }
-        return HasInk(bytes) ? bytes : null;
+        return HasInk(samples) ? samples : null;
     }
 
     /// <summary>Whether the picture isn't simply empty: an empty one has no alpha anywhere.</summary>
@@ -621,7 +621,7 @@ internal static partial class MatchFonts
     {
         var width = texture.width;
         var height = texture.height;
-        var bytes = new float[Grid * Grid * 4];
+        var samples = new float[Grid * Grid * 4];
         var i = 0;
         for (var row = 0; row < Grid; row++)
         {
@@ -631,13 +631,13 @@ internal static partial class MatchFonts
             for (var column = 0; column < Grid; column++, i += 4)
             {
                 var colour = texture.GetPixel(Math.Min(width - 1, (int)((column + 0.5f) * width / Grid)), y);
-                bytes[i] = colour.r;
-                bytes[i + 1] = colour.g;
-                bytes[i + 2] = colour.b;
-                bytes[i + 3] = colour.a;
+                samples[i] = colour.r;
+                samples[i + 1] = colour.g;
+                samples[i + 2] = colour.b;
+                samples[i + 3] = colour.a;
             }
         }
-        return bytes;
+        return samples;
     }
 
     // a readable copy of the game's pixels, drawn through a temporary render texture so any format is handled
