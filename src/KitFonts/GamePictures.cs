@@ -88,7 +88,7 @@ internal sealed class GamePictures
         // On equal heights the stable sort keeps the line with the lowest row index.
         var highest = lines.OrderByDescending(Reach).First();
         var bold = lines.Where(line => line != highest && Reach(line) >= 2).ToList();
-        bool numbered = Reach(highest) * 512.0 / Grid >= NumberAtLeast;
+        bool numbered = Reach(highest) * Layout.Panel / Grid >= NumberAtLeast;
         if (numbered && bold.Count > 0)
         {
             // Upright when the next tallest line lies at higher row indices than the number, as
@@ -144,7 +144,7 @@ internal sealed class GamePictures
                 // Upright pictures keep their bottom line at index 0, so rows are flipped into
                 // picture order.
                 int y = Upright ? Grid - 1 - row : row;
-                float at = (y + 0.5f) * 512 / Grid;
+                float at = (y + 0.5f) * Layout.Panel / Grid;
                 // Each row is placed by its centre: row 31 sits at 126 (name) and row 32 at 130
                 // (number).
                 if (at < from || at >= to)
@@ -162,11 +162,11 @@ internal sealed class GamePictures
                     }
                 }
             }
-            const float scale = 512f / Grid;
+            const float scale = Layout.Panel / Grid;
             return right < 0 ? "nothing" : $"x {left * scale:0}-{(right + 1) * scale:0}, y {top * scale:0}-{(bottom + 1) * scale:0}";
         }
-        const float scale = 512f / Grid;
-        return $"name {Part(0, 128)}; number {Part(128, 512)} (of {Grid * scale:0}, to the nearest {scale:0})";
+        const float scale = Layout.Panel / Grid;
+        return $"name {Part(0, Layout.Split)}; number {Part(Layout.Split, Layout.Panel)} (of {Grid * scale:0}, to the nearest {scale:0})";
     }
 
     // which way of storing the kit's color matches the text color of the game's number picture

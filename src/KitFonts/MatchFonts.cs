@@ -35,9 +35,9 @@ internal static partial class MatchFonts
     private static readonly GamePictures GamePictures = new() { Log = Log };
 
     /// <summary>
-    /// side of the sampling grid and the scale of the name's strip: 128 rows per 512
+    /// side of the sampling grid that GamePictures judges
     /// </summary>
-    private const int Grid = 128;
+    private const int Grid = GamePictures.Grid;
 
     private static Options _options = null!;
 
@@ -276,13 +276,13 @@ internal static partial class MatchFonts
         var environment = factory.m_environmentSetup;
         foreach (var team in new[] { environment.homeTeamKit, environment.awayTeamKit })
         {
-            foreach (var kind in new[] { "numbers", "letters" })
+            foreach (var kind in new[] { FontIndex.Numbers, FontIndex.Letters })
             {
                 var picture = Find(factory, team, kind);
                 if (picture != null)
                 {
                     // starts the read without waiting; the result isn't used here
-                    _ = FontLibrary.Get(picture, kind == "numbers");
+                    _ = FontLibrary.Get(picture, kind == FontIndex.Numbers);
                 }
             }
         }
@@ -312,8 +312,8 @@ internal static partial class MatchFonts
 
         var environment = factory.m_environmentSetup;
         var team = setup.teamID == 0 ? environment.homeTeamKit : environment.awayTeamKit;
-        var numbers = Find(factory, team, "numbers");
-        var names = Find(factory, team, "letters");
+        var numbers = Find(factory, team, FontIndex.Numbers);
+        var names = Find(factory, team, FontIndex.Letters);
 
         var printed = Sheet(numbers, numbers: true);
         var written = Sheet(names, numbers: false);
@@ -523,7 +523,7 @@ internal static partial class MatchFonts
     {
         // the name's strip scales with the picture, 128 rows of 512 or 64 of 256; the clamp keeps
         // both parts at least one row
-        var part = Math.Clamp((int)MathF.Round(Grid * size / 512f), 1, size - 1);
+        var part = Math.Clamp((int)MathF.Round(Layout.Split * size / Layout.Panel), 1, size - 1);
         var rows = name ? part : size - part;
         // rows count from the bottom: at size 512 with Upright set, the name's strip is rows 384
         // to 511 and the number's is the 384 rows from row 0; with Upright clear the two swap ends
