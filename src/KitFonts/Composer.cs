@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace KitFonts;
 
 /// <summary>Where the text goes on the 512-px layer: the lines' centre x, each line's top and height, and the
@@ -51,7 +49,7 @@ internal sealed class Composer
             // Clearing is required because Draw max-blends into what is already there, and Colored
             // writes only non-transparent pixels. Stale values would otherwise survive into the
             // next layer.
-            System.Array.Clear(_fill); System.Array.Clear(_outline); System.Array.Clear(_rgba);
+            Array.Clear(_fill); Array.Clear(_outline); Array.Clear(_rgba);
         }
 
         if (letters != null) Line(size, letters, name, layout.NameTop, layout.NameHeight, layout);
@@ -82,7 +80,7 @@ internal sealed class Composer
         var advance = settings.Spacing * cap;
         var width = advance * (glyphs.Count - 1);
         foreach (var glyph in glyphs) width += glyph == null ? settings.Space * cap : glyph.Width * fit;
-        var shrink = System.Math.Min(1F, layout.MaxWidth * canvas / width);
+        var shrink = Math.Min(1F, layout.MaxWidth * canvas / width);
 
         // x is the left edge of the shrunk line. Only the horizontal scale shrinks; height stays
         // at fit.
@@ -135,8 +133,8 @@ internal sealed class Composer
                     }
                 }
                 // The +0.5 rounds to the nearest value, and Min clamps at 255.
-                var fillByte = (byte)System.Math.Min(255F, fill + 0.5F);
-                var outlineByte = (byte)System.Math.Min(255F, outline + 0.5F);
+                var fillByte = (byte)Math.Min(255F, fill + 0.5F);
+                var outlineByte = (byte)Math.Min(255F, outline + 0.5F);
                 // Max blending keeps overlapping letters from adding up to a darker mask.
                 if (fillByte > _fill[target]) _fill[target] = fillByte;  // max blending
                 if (outlineByte > _outline[target]) _outline[target] = outlineByte;
@@ -153,7 +151,7 @@ internal sealed class Composer
             var fillA = _fill[pixel];
             // The outline is capped so that fill + outline ≤ 255. For example, fill 200 and
             // outline 180 become outline 55, giving alpha 255.
-            var outlineA = System.Math.Min((int)_outline[pixel], 255 - fillA);
+            var outlineA = Math.Min((int)_outline[pixel], 255 - fillA);
             var a = fillA + outlineA;
             if (a != 0)
             {
@@ -190,8 +188,8 @@ internal sealed class Composer
                 // This scans a 3×3 block clipped at the edges. Filling in place is
                 // order-independent, because only pixels with alpha > 0 can be a source and their
                 // RGB never changes here.
-                for (int ny = System.Math.Max(0, y - 1); ny <= System.Math.Min(size - 1, y + 1); ny++)
-                    for (int nx = System.Math.Max(0, x - 1); nx <= System.Math.Min(size - 1, x + 1); nx++)
+                for (int ny = Math.Max(0, y - 1); ny <= Math.Min(size - 1, y + 1); ny++)
+                    for (int nx = Math.Max(0, x - 1); nx <= Math.Min(size - 1, x + 1); nx++)
                     {
                         int j = (ny * size + nx) * 4;
                         if (rgba[j + 3] > bestAlpha) { bestAlpha = rgba[j + 3]; best = j; }
@@ -228,14 +226,14 @@ internal sealed class Composer
             var taps = new Taps();
             // first and last span the pixels the glyph touches, clipped to [0, limit). A glyph
             // entirely off the canvas gives Count 0.
-            var first = System.Math.Max(0, (int)System.MathF.Floor(offset));
-            var last = System.Math.Min(limit, (int)System.MathF.Ceiling(offset + length * scale));
+            var first = Math.Max(0, (int)MathF.Floor(offset));
+            var last = Math.Min(limit, (int)MathF.Ceiling(offset + length * scale));
             taps.First = first;
-            taps.Count = System.Math.Max(0, last - first);
+            taps.Count = Math.Max(0, last - first);
 
             taps.Start = new int[taps.Count + 1];
-            var index = new System.Collections.Generic.List<int>();
-            var weight = new System.Collections.Generic.List<float>();
+            var index = new List<int>();
+            var weight = new List<float>();
             for (var p = 0; p < taps.Count; p++)
             {
                 taps.Start[p] = index.Count;
@@ -248,7 +246,7 @@ internal sealed class Composer
                     // pixel 0 give center −0.25: texel 0 gets 0.75, and texel −1 (0.25) is
                     // dropped, so edges fade.
                     var center = (from + to) / 2 - 0.5F;
-                    var lower = (int)System.MathF.Floor(center);
+                    var lower = (int)MathF.Floor(center);
                     var share = center - lower;
                     Add(index, weight, lower, 1F - share, length);
                     Add(index, weight, lower + 1, share, length);
@@ -257,9 +255,9 @@ internal sealed class Composer
 
                 // For example, at scale 0.5 pixel 0 covers texels 0 and 1, each with a share of
                 // 0.5.
-                for (var i = (int)System.MathF.Floor(from); i < to; i++)
+                for (var i = (int)MathF.Floor(from); i < to; i++)
                 {
-                    var overlap = System.Math.Min(to, i + 1F) - System.Math.Max(from, i);
+                    var overlap = Math.Min(to, i + 1F) - Math.Max(from, i);
                     Add(index, weight, i, overlap / (to - from), length);
                 }
             }
@@ -270,7 +268,7 @@ internal sealed class Composer
             return taps;
         }
 
-        private static void Add(System.Collections.Generic.List<int> index, System.Collections.Generic.List<float> weight, int at, float share, int length)
+        private static void Add(List<int> index, List<float> weight, int at, float share, int length)
         {
             // Dropping out-of-range texels keeps every Index valid for the glyph arrays. Their
             // weight is lost rather than redistributed.

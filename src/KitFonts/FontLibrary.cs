@@ -22,13 +22,13 @@ internal static class FontLibrary
 
     public static Task<FontSheet> Get(string picture, bool numbers)
     {
-        (DateTime, long) stampPicture = Stamp(picture);
-        (DateTime, long) stampSettings = Stamp(FontSheet.SettingsFile(picture));
+        (DateTime Written, long Length) stampPicture = Stamp(picture);
+        (DateTime Written, long Length) stampSettings = Stamp(FontSheet.SettingsFile(picture));
         string key = (numbers ? "numbers|" : "letters|") + picture;
         // A missing picture (length -1) is never served from cache, so each call tries it again. A
         // missing settings file stamps the same every time and counts as unchanged until it
         // appears.
-        if (Sheets.TryGetValue(key, out Read read) && stampPicture.Item2 >= 0
+        if (Sheets.TryGetValue(key, out Read read) && stampPicture.Length >= 0
             && read.Picture == stampPicture && read.Settings == stampSettings)
         {
             return read.Sheet;

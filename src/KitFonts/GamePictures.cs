@@ -41,7 +41,7 @@ internal sealed class GamePictures
         // a number picture without a see-through background can't be drawn over
         if (opaque > pixels * 0.9)
         {
-            Log("opaque", $"the game's number picture has no see-through background, unlike FM 27.0's: fonts are left alone");
+            Log("opaque", "the game's number picture has no see-through background, unlike FM 27.0's: fonts are left alone");
             return new Reading(false, default);
         }
 

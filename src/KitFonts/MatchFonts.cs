@@ -42,10 +42,10 @@ internal static partial class MatchFonts
     private static Options _options = null!;
 
     // the kit iterator's state, read by reflection
-    private static System.Reflection.PropertyInfo _setup = null!, _owner = null!, _slot = null!, _panel = null!;
+    private static PropertyInfo _setup = null!, _owner = null!, _slot = null!, _panel = null!;
 
     // the batch iterator's state, when the game has one
-    private static System.Reflection.PropertyInfo? _batchCharacters, _batchOwner, _batchArray;
+    private static PropertyInfo? _batchCharacters, _batchOwner, _batchArray;
 
     private static Il2CppStructArray<Color32>? _pixels;
     private static nint _factory;
@@ -385,7 +385,7 @@ internal static partial class MatchFonts
         return texture;
     }
 
-    private static float[] Channels(UnityEngine.Color colour) => [colour.r, colour.g, colour.b];
+    private static float[] Channels(Color colour) => [colour.r, colour.g, colour.b];
 
     private static FontSheet? Sheet(string? picture, bool numbers)
     {
