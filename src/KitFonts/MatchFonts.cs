@@ -205,7 +205,7 @@ internal static partial class MatchFonts
     {
         _factory = factory.Pointer;
         _matchId = matchId;
-        // these three belong to one match; the old pictures are destroyed, not only dropped
+        // these belong to one match; the old pictures are destroyed, not only dropped
         Building.Clear();
         Readings.Clear();
         foreach (var picture in Pictures.Values)
@@ -213,6 +213,7 @@ internal static partial class MatchFonts
             UnityEngine.Object.Destroy(picture);
         }
         Pictures.Clear();
+        Drawn.Clear();
 
         // new font files: new renders
         FontIndex.Changed();
